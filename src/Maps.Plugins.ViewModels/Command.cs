@@ -1,0 +1,178 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.ViewModels.Annotations;
+
+namespace Maps.Plugins.ViewModels
+{
+	public class Command : ICommand
+	{
+		private const long commandMaxDurationBeforeWarning = 500; // milliseconds
+		private readonly Action<object> executeAction;
+		private readonly Func<bool> canExecuteAction;
+		private readonly Func<object, bool> canExecuteWithParamAction;
+
+		protected virtual void execute(object parameter)
+		{
+			long milliseconds1 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+			this.executeAction(parameter);
+			long milliseconds2 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+			this.LogDuration(this.Name, milliseconds2 - milliseconds1);
+		}
+
+		protected virtual bool canExecute()
+		{
+			return this.canExecuteAction();
+		}
+
+		protected virtual bool canExecute(object param)
+		{
+			if (this.canExecuteWithParamAction != null)
+				return this.canExecuteWithParamAction(param);
+			return this.canExecute();
+		}
+
+		public event EventHandler CanExecuteChanged;
+
+		public string Name { get; protected set; }
+
+		private bool isRunning;
+
+		public bool IsRunning
+		{
+			get => isRunning;
+			protected set
+			{
+				isRunning = value;
+				if (!this.CanRunInParallel)
+					RaiseCanExecuteChanged();
+			}
+		}
+
+		public bool ShowWaitCursor { get; set; }
+		public bool CanRunInParallel { get; set; } = true;
+		public bool IsExecutedOnUiThread { get; set; } = true;
+		public bool IsAsynchronous { get; set; } = true;
+
+		public bool CanExecute(object parameter)
+		{
+			var result = canExecute(parameter);
+			if (!this.CanRunInParallel)
+				result &= !this.IsRunning;
+			return result;
+		}
+
+		public void RaiseCanExecuteChanged()
+		{
+			if (Application.Current == null)
+			{
+				CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+			}
+			else
+			{
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => { CanExecuteChanged?.Invoke(this, EventArgs.Empty); }));
+			}
+		}
+
+		public virtual void Execute(object parameter)
+		{
+			UiLog.LogUiAction($"[Command Execute] Name={Name}, parameter={parameter}", "Command");
+			if (IsExecutedOnUiThread)
+			{
+				var dispatcherService = MapsServices.GetService<IDispatcherService>();
+				if(IsAsynchronous)
+					dispatcherService.BeginInvoke((Action<object>)DoExcecute, parameter);
+				else
+					dispatcherService.Invoke((Action<object>)DoExcecute, parameter);
+				return;
+			}
+
+			var task = Task.Factory.StartNew(() => DoExcecute(parameter), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
+			if (!IsAsynchronous)
+				task.Wait();
+		}
+
+		private void DoExcecute(object parameter)
+		{
+			IsRunning = true;
+			if (ShowWaitCursor)
+				SetCursor();
+			try
+			{
+				execute(parameter);
+			}
+			catch (Exception ex)
+			{
+				Log.Error("Exception during " + this.Name + ".", ex);
+				var dialogService = MapsServices.GetService<IDialogService>();
+				dialogService.ShowMessage("Error", ex.Message, ButtonPreset.ok, DialogIcon.error);
+			}
+			finally
+			{
+				if (this.ShowWaitCursor)
+					this.UnsetCursor();
+				this.IsRunning = false;
+			}
+		}
+
+		private Command(string name, Action<object> executeAction, Func<bool> canExecuteAction)
+		{
+			Name = name;
+			this.executeAction = executeAction;
+			this.canExecuteAction = canExecuteAction;
+		}
+
+		private Command(string name, Action<object> executeAction, Func<object, bool> canExecuteWithParamAction)
+		{
+			Name = name;
+			this.executeAction = executeAction;
+			this.canExecuteWithParamAction = canExecuteWithParamAction;
+		}
+
+		protected Command()
+		{ }
+
+		public static Command CreateCommand(string name, Action<object> execute, Func<bool> canExecute = null)
+		{
+			if (canExecute == null)
+				canExecute = () => true;
+			return new Command(name, execute, canExecute);
+		}
+
+		public static Command CreateCommand(string name, Action<object> execute, Func<object, bool> canExecuteWithParam)
+		{
+			if(canExecuteWithParam == null)
+				canExecuteWithParam = param => true;
+			return new Command(name, execute, canExecuteWithParam);
+		}
+
+		private void SetCursor()
+		{
+			Application.Current.Dispatcher.Invoke(() =>
+			{
+				Mouse.OverrideCursor = Cursors.Wait;
+			});
+		}
+
+		private void UnsetCursor()
+		{
+			Application.Current.Dispatcher.Invoke(() =>
+			{
+				Mouse.OverrideCursor = null;
+			});
+		}
+
+		private void LogDuration(string identifier, long milliseconds)
+		{
+			if (milliseconds > commandMaxDurationBeforeWarning)
+				Log.Warning($"Time to execute {identifier} : {milliseconds}ms");
+		}
+
+	}
+}

@@ -1,0 +1,7 @@
+namespace Maps.Plugins.ViewModels.Messaging
+{
+    public interface IHandle<TMessage> : IHandle
+    {
+        void Handle(TMessage message);
+    }
+}

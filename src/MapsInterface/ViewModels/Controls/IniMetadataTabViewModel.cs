@@ -1,0 +1,23 @@
+using System.Windows;
+using Maps.Plugins.Interfaces.Controls;
+
+namespace Maps.Plugins.ViewModels.Controls
+{
+    public class IniMetadataTabViewModel : IMetadataTabViewModel
+    {
+        public string Metadata { get; private set; }
+
+        public IniMetadataTabViewModel(string header, string metadata)
+        {
+            Metadata = metadata;
+            Header = header;
+        }
+
+        public string Header { get; }
+
+        public void CopyToClipboard()
+        {
+            Clipboard.SetText(Metadata);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Maps.Plugins.ViewModels.Interfaces
+{
+    public interface ICloseableView
+    {
+        void CloseView();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Maps.Plugins.ViewModels.Interfaces
+{
+    public interface IViewAware
+    {
+        void RegisterCloseableView(ICloseableView viewAware);
+    }
+}
