@@ -214,7 +214,7 @@ namespace Maps.Plugins.ViewModels
                 ThresholdMask.Unlock();
             }
         }
-        private void UpdateHistograms(Interfaces.IHistogram histogram)
+        private void UpdateHistograms(IHistogram histogram)
         {
             if (ThresholdHistogramViewModel.Histogram == null || (ThresholdHistogramViewModel.Histogram != null && !ThresholdHistogramViewModel.Histogram.Equals(histogram)))
             {

@@ -483,7 +483,7 @@ namespace Maps.Plugins.ViewModels
             {
                 string errorMessage = "Error while moving the stage";
                 Log.Error(this, errorMessage, ex);
-                this.dialogService.ShowMessage(errorMessage, ex.Message, buttonPreset: Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.ButtonPreset.Ok, icon: Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.DialogIcon.Warning);
+                this.dialogService.ShowMessage(errorMessage, ex.Message, buttonPreset: Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.ButtonPreset.OK, icon: Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.DialogIcon.Warning);
             }
             
         }

@@ -7,7 +7,7 @@ using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
-using Maps.Plugins.ViewModels.Annotations;
+using Maps.LoggingService;
 
 namespace Maps.Plugins.ViewModels
 {
@@ -111,7 +111,7 @@ namespace Maps.Plugins.ViewModels
 			{
 				Log.Error("Exception during " + this.Name + ".", ex);
 				var dialogService = MapsServices.GetService<IDialogService>();
-				dialogService.ShowMessage("Error", ex.Message, ButtonPreset.ok, DialogIcon.error);
+				dialogService.ShowMessage("Error", ex.Message, ButtonPreset.OK, DialogIcon.Error);
 			}
 			finally
 			{

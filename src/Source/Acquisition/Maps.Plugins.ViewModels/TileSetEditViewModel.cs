@@ -248,7 +248,7 @@ namespace Maps.Plugins.ViewModels
         {
             if (currentTileLayer != null)
             {
-                eventAggregator.PublishOnCurrentThread(new ValidationUpdated(currentTileLayer.Guid, GetAllErrors()));
+                eventAggregator.PublishOnCurrentThread(new ValidationUpdated(currentTileLayer.Guid, TileSetLockFieldsVm.GetAllErrors()));
             }
         }
 
