@@ -6,7 +6,6 @@ using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Messaging;
 using Maps.Plugins.ViewModels.Validation;
 using MapsHost;
-using Rendario.Types;
 
 namespace Example
 {
@@ -33,12 +32,11 @@ namespace Example
             editor.OverlapHorizontalPixels = 205;
             editor.TileSetLockFieldsVm.Columns = 11;
 
-            // The layer is resized in the background and the state is updated after a debounce
-            while (layer.Columns != 5 || editor.TotalTiles != 15)
+            // The layer is resized in the background; the tile counts and the disk space follow after a debounce
+            while (editor.TotalTiles != 15 || editor.DiskSpaceNeeded.TotalSpaceNeeded != 15L * 1024 * 768)
             {
                 Thread.Sleep(50);
             }
-            Thread.Sleep(500);
 
             Console.WriteLine($"Rows x columns: {editor.Rows} x {editor.Columns}");
             Console.WriteLine($"Tile HFW: {editor.TileHfw.ToString("0.####")}, total HFW: {editor.TotalHfw.ToString("0.####")}");
