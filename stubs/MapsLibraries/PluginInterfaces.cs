@@ -39,7 +39,6 @@ namespace Maps.Plugins.Interfaces
     [Flags]
     public enum LayerPermission
     {
-        None = 0,
         Rename = 1
     }
 

@@ -167,12 +167,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
 
     public class ColorPromptResult
     {
-        public ColorPromptResult(Result result, System.Windows.Media.Color color)
-        {
-            Result = result;
-            Color = color;
-        }
-
         public Result Result { get; }
 
         public System.Windows.Media.Color Color { get; }
@@ -231,8 +225,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
 
     public enum Result
     {
-        Ok,
-        Cancel
+        Ok
     }
 }
 
