@@ -40,7 +40,7 @@ namespace Maps.Plugins.ViewModels
             {
                 grayMax = value;
                     
-                if (RangeMax > 0)
+                if (RangeMax > 1)
                 {
                     //For ValueTypes.UInt16 we don't want a fraction. Lets clip to the floor.
                     grayMax = Math.Floor(grayMax); 
@@ -67,7 +67,7 @@ namespace Maps.Plugins.ViewModels
             {
                 grayMin = value;
                     
-                if (RangeMax > 0)
+                if (RangeMax > 1)
                 {
                     //For ValueTypes.UInt16 we don't want a fraction. Lets clip to the floor.
                     grayMin = Math.Floor(grayMin); 
@@ -91,13 +91,13 @@ namespace Maps.Plugins.ViewModels
         public double GrayMinFloat
         {
             get => GrayMin / RangeMax;
-            set => GrayMin = Convert.ToUInt16(value * RangeMax);
+            set => GrayMin = RangeMax > 1 ? Convert.ToUInt16(value * RangeMax) : value * RangeMax;
         }
 
         public double GrayMaxFloat
         {
             get => GrayMax / RangeMax;
-            set => GrayMax = Convert.ToUInt16(value * RangeMax);
+            set => GrayMax = RangeMax > 1 ? Convert.ToUInt16(value * RangeMax) : value * RangeMax;
         }
 
         public double RangeMax
@@ -319,14 +319,14 @@ namespace Maps.Plugins.ViewModels
                 var totalPixels = Histogram.NumValues;
                 var pixelIntensityRange = Histogram.MaxPixelIntensity - Histogram.MinPixelIntensity;
                 var lowPercent = (GrayMin - Histogram.MinPixelIntensity) / pixelIntensityRange;
-                if (lowPercent < 0 || lowPercent > 1)
+                if (double.IsNaN(lowPercent) || lowPercent < 0 || lowPercent > 1)
                 {
                     lowPercent = 0;
                 }
 
                 var lowIndex = Convert.ToUInt16(lowPercent * (Histogram.NumBins - 1));
                 var highPercent = (GrayMax - Histogram.MinPixelIntensity) / pixelIntensityRange;
-                if (highPercent < 0 || highPercent > 1)
+                if (double.IsNaN(highPercent) || highPercent < 0 || highPercent > 1)
                 {
                     highPercent = 1;
                 }

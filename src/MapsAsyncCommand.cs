@@ -127,10 +127,10 @@ namespace Maps.Plugins.ViewModels
                 Execution = Task.Run(() => executionTask(parameter, cancelCommand.Token));
                 RaiseCanExecuteChanged();
                 await Execution;
-                cancelCommand.NotifyCommandFinished();
             }
             finally
             {
+                cancelCommand.NotifyCommandFinished();
                 RaiseCanExecuteChanged();
                 if (useWaitCursor)
                 {
@@ -155,12 +155,12 @@ namespace Maps.Plugins.ViewModels
 
         private void SetCursor()
         {
-            Application.Current.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = Cursors.Wait; }));
+            Application.Current?.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = Cursors.Wait; }));
         }
 
         private void UnsetCursor()
         {
-            Application.Current.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = null; }));
+            Application.Current?.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = null; }));
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -125,12 +125,12 @@ namespace Maps.Plugins.ViewModels
 
         private void SetCursor()
         {
-            Application.Current.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = Cursors.Wait; }));
+            Application.Current?.Dispatcher.Invoke((Action) (() => { Mouse.OverrideCursor = Cursors.Wait; }));
         }
 
         private void UnsetCursor()
         {
-            Application.Current.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = null; }));
+            Application.Current?.Dispatcher.BeginInvoke((Action) (() => { Mouse.OverrideCursor = null; }));
         }
     }
 }

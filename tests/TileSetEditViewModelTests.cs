@@ -133,6 +133,53 @@ namespace Maps.Plugins.ViewModels.Tests
         }
 
         [Fact]
+        public void TileHfwWithTotalHfwLockedCountsColumnsWithTheHorizontalOverlap()
+        {
+            limits.TilesMax = 60;
+            layer.VerticalOverlap = 0.5;
+            var editor = CreateEditor();
+            editor.TotalHFWLocked = true;
+
+            // 7 columns at 10 % overlap and 7 rows at 50 % cover the locked total: 49 tiles
+            editor.TileSetLockFieldsVm.TileHfw = new Length(50, LinearUnit.Micrometers);
+
+            Assert.Empty(editor.TileSetLockFieldsVm.GetErrors("TileHfw"));
+        }
+
+        [Fact]
+        public void AFailedResizeIsShownAndTheQueuedOneStillRuns()
+        {
+            var editor = CreateEditor();
+            var firstResizeQueued = new ManualResetEventSlim();
+            layer.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(ITileLayer.Columns) && layer.Columns == 4)
+                {
+                    firstResizeQueued.Wait();
+                    throw new InvalidOperationException("Viewer not ready");
+                }
+            };
+
+            editor.TileSetLockFieldsVm.Columns = 4;
+            editor.TileSetLockFieldsVm.Columns = 5;
+            firstResizeQueued.Set();
+
+            WaitUntil(() => layer.Columns == 5);
+            Assert.Equal("[Error] Error: Error applying mask.", Assert.Single(host.Dialogs.Messages));
+        }
+
+        [Fact]
+        public void ChangingTheLayerShowsItsOverlap()
+        {
+            var editor = CreateEditor();
+
+            editor.CurrentLayer = new TileLayer("Other", 2, 2, 1024, 768, new LengthValue(100e-6), 0.25);
+
+            Assert.Equal(0.25, editor.OverlapHorizontal.ToDouble(), 10);
+            Assert.Equal(0.25, editor.OverlapVertical.ToDouble(), 10);
+        }
+
+        [Fact]
         public void ValuesOutsideTheLimitsGiveErrors()
         {
             var editor = CreateEditor();

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using Maps.Plugins.ViewModels;
 using Rendario.Types;
 using Xunit;
@@ -51,6 +53,17 @@ namespace Maps.Plugins.ViewModels.Tests
 
             Assert.Equal(new PointD(1.5, -2), sample.Parse("1.5;-2"));
             Assert.Equal(PointD.NULL, sample.Parse(";2"));
+
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new PointD(1.5, -2), sample.Parse("1.5;-2"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -180,6 +180,7 @@ namespace Maps.Plugins.ViewModels
                 var tStride = ThresholdMask.BackBufferStride;
                 var oStride = originalImage.BackBufferStride;
                 int channels = (ThresholdMask.Format.BitsPerPixel + 7) / 8;
+                int originalChannels = (originalImage.Format.BitsPerPixel + 7) / 8;
                 double grayMin = ThresholdHistogramViewModel.GrayMin;
 
                 ThresholdMask.Lock();
@@ -205,7 +206,7 @@ namespace Maps.Plugins.ViewModels
                             maskBuffer[3] = 0; //Alpha
                         }
                         maskBuffer += channels;
-                        originalBuffer++;
+                        originalBuffer += originalChannels;
                     }
                 }
 

@@ -418,7 +418,7 @@ namespace Maps.Plugins.ViewModels
 
         private bool IsDriveToCommandEnabled()
         {
-            return this.DriveToIsVisible && !systemLockService.IsLocked;
+            return this.DriveToIsVisible && this.annotationLayer != null && !systemLockService.IsLocked;
         }
 
         public bool DriveToIsVisible
@@ -438,7 +438,7 @@ namespace Maps.Plugins.ViewModels
             }
         }
 
-        private void DriveTo()
+        private async void DriveTo()
         {
             System.Windows.Point[] points = new[] { new System.Windows.Point(this.annotationLayer.Origin.X.Value.Meters, this.annotationLayer.Origin.Y.Value.Meters) };
 
@@ -477,7 +477,7 @@ namespace Maps.Plugins.ViewModels
 
             try
             {
-                this.activeMicroscopeManager.MoveToAsync(this, targetPosition);
+                await this.activeMicroscopeManager.MoveToAsync(this, targetPosition);
             }
             catch (Exception ex)
             {

@@ -112,7 +112,7 @@ namespace Maps.Plugins.ViewModels
             }
             set
             {
-                if (value != null)
+                if (value != null && this.currentLayer != null)
                 {
                     this.currentLayer.DisplayName = value;
                     this.displayName = value;
@@ -323,7 +323,7 @@ namespace Maps.Plugins.ViewModels
         private void PickColor()
         {
             var result = this.dialogService.PromptForColor(this.Color.Color);
-            if (result.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Ok)
+            if (this.CurrentAnnotationLayer != null && result.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Ok)
             {
                 this.CurrentAnnotationLayer.Color = ColorUtilities.ToDrawingColor(result.Color);
                 this.OnPropertyChanged("Color");
@@ -350,6 +350,10 @@ namespace Maps.Plugins.ViewModels
             }
             else
             {
+                if (e.PropertyName == "DisplayName")
+                {
+                    this.displayName = this.currentLayer.DisplayName;
+                }
                 this.OnPropertyChanged(e.PropertyName);
             }
         }

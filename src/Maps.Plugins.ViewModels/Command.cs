@@ -154,7 +154,13 @@ namespace Maps.Plugins.ViewModels
 
 		private void SetCursor()
 		{
-			Application.Current.Dispatcher.Invoke(() =>
+			// From a worker the cursor is only queued: a caller that waits on the UI thread would block Invoke
+			if (Application.Current?.Dispatcher.CheckAccess() == false)
+			{
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => { Mouse.OverrideCursor = Cursors.Wait; }));
+				return;
+			}
+			Application.Current?.Dispatcher.Invoke(() =>
 			{
 				Mouse.OverrideCursor = Cursors.Wait;
 			});
@@ -162,7 +168,12 @@ namespace Maps.Plugins.ViewModels
 
 		private void UnsetCursor()
 		{
-			Application.Current.Dispatcher.Invoke(() =>
+			if (Application.Current?.Dispatcher.CheckAccess() == false)
+			{
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => { Mouse.OverrideCursor = null; }));
+				return;
+			}
+			Application.Current?.Dispatcher.Invoke(() =>
 			{
 				Mouse.OverrideCursor = null;
 			});

@@ -130,6 +130,8 @@ namespace Maps.Plugins.ViewModels
             this.controls.Add(control);
             foreach (var c in controls)
             {
+                // A control appended before is still a child of the previous panel
+                (c.Parent as Panel)?.Children.Remove(c);
                 panel.Children.Add(c);
             }
 

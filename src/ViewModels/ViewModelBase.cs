@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Maps.Common.Annotations;
 using Maps.Plugins.Interfaces;
@@ -21,7 +22,7 @@ namespace Maps.Plugins.ViewModels
             string[] parameters = cmd.Split(';');
             if ((parameters.Length >= 2) && (!string.IsNullOrEmpty(parameters[0])) && (!string.IsNullOrEmpty(parameters[1])))
             {
-                pos = new PointD(float.Parse(parameters[0]), float.Parse(parameters[1]));
+                pos = new PointD(float.Parse(parameters[0], CultureInfo.InvariantCulture), float.Parse(parameters[1], CultureInfo.InvariantCulture));
             }
             return pos;
         }

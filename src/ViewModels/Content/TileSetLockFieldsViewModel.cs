@@ -284,7 +284,7 @@ namespace Maps.Plugins.ViewModels
 
                 Length totalHfw = StagePositioning.GetTotalSize(currentTileLayer.Columns, currentTileLayer.TileHfw.ToRendarioType(), new Percentage(currentTileLayer.HorizontalOverlap * 100));
 
-                uint newColumns = StagePositioning.GetTileCount(TileHfw, totalHfw, new Percentage(currentTileLayer.VerticalOverlap * 100));
+                uint newColumns = StagePositioning.GetTileCount(TileHfw, totalHfw, new Percentage(currentTileLayer.HorizontalOverlap * 100));
 
                 uint newRows = StagePositioning.GetTileCount(TileHfw * currentTileLayer.TilePixelHeight / currentTileLayer.TilePixelWidth, totalHfwYAxis, new Percentage(currentTileLayer.VerticalOverlap * 100));
 

@@ -292,6 +292,8 @@ namespace Maps.Plugins.ViewModels
                     {
                         (currentTileLayer as INotifyPropertyChanged).PropertyChanged += CurrentTileLayer_PropertyChanged;
                         layerLockService[currentTileLayer.Guid].IsLockedChanged += layerLockService_IsLockedChanged;
+                        overlapHorizontal = currentTileLayer.HorizontalOverlap.ToRendarioType();
+                        overlapVertical = currentTileLayer.VerticalOverlap.ToRendarioType();
                     }
 
                     OnPropertyChanged(nameof(CurrentTileLayer));
@@ -1514,6 +1516,10 @@ namespace Maps.Plugins.ViewModels
         {
             get
             {
+                if (CurrentTileLayerLimits == null)
+                {
+                    return null;
+                }
                 return CurrentTileLayerLimits.TileHfwMin.ToRendarioType() * CurrentTileLayerLimits.ColumnsMin;
             }
         }
@@ -1872,14 +1878,13 @@ namespace Maps.Plugins.ViewModels
 
             if (e.Error != null)
             {
-                throw new Exception("Error applying mask.", e.Error);
+                Log.Error(this, "Error applying mask.", e.Error);
+                dialogService.ShowMessage("Error", "Error applying mask.", ButtonPreset.OK, DialogIcon.Error);
             }
-            else
+
+            if (updateTileLayerWorkerQueue.Count > 0)
             {
-                if (updateTileLayerWorkerQueue.Count > 0)
-                {
-                    CreateTileLayerBackgroundWorker(updateTileLayerWorkerQueue.Dequeue());
-                }
+                CreateTileLayerBackgroundWorker(updateTileLayerWorkerQueue.Dequeue());
             }
         }
         IProgressDialogViewModel<IProgressContentViewModel> updateTileLayerWorkingDialog = null;

@@ -30,5 +30,15 @@ namespace Maps.Plugins.ViewModels.EdsAcquisitionsParameters
             this.OnPropertyChanged(nameof(this.SelectedEdsResolution));
             this.OnPropertyChanged(nameof(this.EdsResolutions));
         }
+
+        protected override void OnDispose(bool disposing)
+        {
+            if (disposing)
+            {
+                this.edsResolution.EdsResolutionsChanged -= this.EdsResolution_EdsResolutionsChanged;
+            }
+
+            base.OnDispose(disposing);
+        }
     }
 }
