@@ -20,10 +20,10 @@ namespace Maps.Plugins.ViewModels
 
 		protected virtual void execute(object parameter)
 		{
-			long milliseconds1 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+			long startMilliseconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 			this.executeAction(parameter);
-			long milliseconds2 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-			this.LogDuration(this.Name, milliseconds2 - milliseconds1);
+			long endMilliseconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+			this.LogDuration(this.Name, endMilliseconds - startMilliseconds);
 		}
 
 		protected virtual bool canExecute()
@@ -87,18 +87,18 @@ namespace Maps.Plugins.ViewModels
 			{
 				var dispatcherService = MapsServices.GetService<IDispatcherService>();
 				if(IsAsynchronous)
-					dispatcherService.BeginInvoke((Action<object>)DoExcecute, parameter);
+					dispatcherService.BeginInvoke((Action<object>)DoExecute, parameter);
 				else
-					dispatcherService.Invoke((Action<object>)DoExcecute, parameter);
+					dispatcherService.Invoke((Action<object>)DoExecute, parameter);
 				return;
 			}
 
-			var task = Task.Factory.StartNew(() => DoExcecute(parameter), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
+			var task = Task.Factory.StartNew(() => DoExecute(parameter), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
 			if (!IsAsynchronous)
 				task.Wait();
 		}
 
-		private void DoExcecute(object parameter)
+		private void DoExecute(object parameter)
 		{
 			IsRunning = true;
 			if (ShowWaitCursor)

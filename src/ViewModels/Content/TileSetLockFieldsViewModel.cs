@@ -198,8 +198,8 @@ namespace Maps.Plugins.ViewModels
 
             // TileHfW validation rule if TotalHFW is locked
             // Must not exceed in other dimension due to aspect ratio
-            Rules.Add(nameof(TileHfw), () => { ValidateTileHfWLocked(out string errorMessage); return errorMessage; },
-                () => { return ValidateTileHfWLocked(out _); });
+            Rules.Add(nameof(TileHfw), () => { ValidateTileHfwLocked(out string errorMessage); return errorMessage; },
+                () => { return ValidateTileHfwLocked(out _); });
 
             // TotalHfw validation rule - TotalHfw must not exceed TotalHfwMax and not lower than TotalHfwMin
             Rules.Add(nameof(TotalHfw), () => { ValidateTotalHfw(out string errorMessage); return errorMessage; },
@@ -273,7 +273,7 @@ namespace Maps.Plugins.ViewModels
             }
         }
 
-        private bool ValidateTileHfWLocked(out string error)
+        private bool ValidateTileHfwLocked(out string error)
         {
             if (layoutService.TotalHFWLocked)
             {

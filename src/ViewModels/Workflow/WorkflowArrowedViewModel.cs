@@ -26,13 +26,13 @@ namespace Maps.Plugins.ViewModels.Workflow
                 workflowArrowed.ExpandStepsChanged += ExpandStepsChanged;
 
                 FinishCommand = new MapsCommand(
-                    llbParam => ((IWorkflow)workflowArrowed).MoveNext(),
+                    _ => ((IWorkflow)workflowArrowed).MoveNext(),
                     () => { return OnLastStep && ((IWorkflow)workflowArrowed).NextStepAvailable(); },
                     nameof(FinishCommand));
 
                 GoToStepCommand = new MapsCommand(
                     param => workflowArrowed.GoToStep(param as IWorkflowArrowedStep),
-                    CheckMethod,
+                    CanGoToStep,
                     nameof(GoToStepCommand));
             }
             
@@ -49,7 +49,7 @@ namespace Maps.Plugins.ViewModels.Workflow
             base.OnDispose(disposing);
         }
 
-        private bool CheckMethod(object param)
+        private bool CanGoToStep(object param)
         {
             if(!(param is IWorkflowArrowedStep))
             {

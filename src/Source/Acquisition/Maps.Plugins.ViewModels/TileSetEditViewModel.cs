@@ -1798,7 +1798,7 @@ namespace Maps.Plugins.ViewModels
                 StageZEnabled = UseStageZ && CanEditAcquisitionParameters;
                 StageTEnabled = UseStageT && CanEditAcquisitionParameters;
 
-                UpdateCanCanEditDisplayName();
+                UpdateCanEditDisplayName();
 
                 UpdateTileCount();
                 Task.Run(() => UpdateDiskSpaceNeeded());
@@ -1808,7 +1808,7 @@ namespace Maps.Plugins.ViewModels
         }
         #endregion Debounce timer
 
-        private void UpdateCanCanEditDisplayName()
+        private void UpdateCanEditDisplayName()
         {
             CanEditDisplayName = CanRenameTileLayer();
         }
