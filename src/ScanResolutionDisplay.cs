@@ -6,15 +6,13 @@ namespace Maps.Plugins.ViewModels
     {
         public ScanResolutionDisplay(ScanResolution resolution)
         {
-            this = new ScanResolutionDisplay();
             Resolution = resolution;
         }
 
         public override bool Equals(object obj)
         {
-            if (obj is ScanResolutionDisplay)
+            if (obj is ScanResolutionDisplay resolutionDisplay)
             {
-                var resolutionDisplay = (ScanResolutionDisplay) obj;
                 return Resolution == resolutionDisplay.Resolution;
             }
             return false;

@@ -11,7 +11,6 @@ namespace Maps.Plugins.ViewModels
 
     using Services = Maps.Common.Services.MapsServices;
     using DialogService = Maps.Plugins.Interfaces.Services.DialogService;
-    using ViewModels;
 
     public class AnnotationMicroscopeDataViewModel : ViewModelBase
     {
@@ -62,7 +61,7 @@ namespace Maps.Plugins.ViewModels
                 activeMicroscopeManager.IsConnectedChanged += ActiveMicroscopeManager_IsConnectedChanged;
             }
 
-            this.DriveToCommand = new MapsCommand(_ => DriveTo(), new Func<bool>(IsDriveToCommandEnabled), "DriveToCommand");
+            this.DriveToCommand = new MapsCommand(_ => DriveTo(), IsDriveToCommandEnabled, "DriveToCommand");
 
             this.UpdateState();
         }

@@ -11,7 +11,6 @@ namespace Maps.Plugins.ViewModels
     using Maps.Plugins.Interfaces.Services;
     using Types = Rendario.Types;
     using DialogService = Maps.Plugins.Interfaces.Services.DialogService;
-    using ViewModels;
 
     public class AnnotationViewModel : ViewModelBase
     {

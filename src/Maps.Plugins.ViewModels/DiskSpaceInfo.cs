@@ -24,9 +24,8 @@ namespace Maps.Plugins.ViewModels
 
         public override bool Equals(object obj)
         {
-            if (obj is DiskSpaceInfo)
+            if (obj is DiskSpaceInfo info)
             {
-                DiskSpaceInfo info = (DiskSpaceInfo)obj;
                 return this.spaceNeeded == info.spaceNeeded &&
                     this.spaceAvailable == info.spaceAvailable &&
                     this.totalSpaceNeeded == info.totalSpaceNeeded;

@@ -282,7 +282,7 @@ namespace Maps.Plugins.ViewModels
                 {
                     if (currentTileLayer != null)
                     {
-                        (currentTileLayer as INotifyPropertyChanged).PropertyChanged -= CurrentTileLayer_PropertyChanged;
+                        currentTileLayer.PropertyChanged -= CurrentTileLayer_PropertyChanged;
                         layerLockService[currentTileLayer.Guid].IsLockedChanged -= layerLockService_IsLockedChanged;
                     }
 
@@ -290,7 +290,7 @@ namespace Maps.Plugins.ViewModels
 
                     if (currentTileLayer != null)
                     {
-                        (currentTileLayer as INotifyPropertyChanged).PropertyChanged += CurrentTileLayer_PropertyChanged;
+                        currentTileLayer.PropertyChanged += CurrentTileLayer_PropertyChanged;
                         layerLockService[currentTileLayer.Guid].IsLockedChanged += layerLockService_IsLockedChanged;
                         overlapHorizontal = currentTileLayer.HorizontalOverlap.ToRendarioType();
                         overlapVertical = currentTileLayer.VerticalOverlap.ToRendarioType();
@@ -315,7 +315,7 @@ namespace Maps.Plugins.ViewModels
                 {
                     if (currentTileLayerLimits != null)
                     {
-                        (currentTileLayerLimits as INotifyPropertyChanged).PropertyChanged -= CurrentTileLayerLimits_PropertyChanged;
+                        currentTileLayerLimits.PropertyChanged -= CurrentTileLayerLimits_PropertyChanged;
                     }
 
                     currentTileLayerLimits = value;
@@ -323,7 +323,7 @@ namespace Maps.Plugins.ViewModels
 
                     if (currentTileLayerLimits != null)
                     {
-                        (currentTileLayerLimits as INotifyPropertyChanged).PropertyChanged += CurrentTileLayerLimits_PropertyChanged;
+                        currentTileLayerLimits.PropertyChanged += CurrentTileLayerLimits_PropertyChanged;
                     }
                 }
             }
@@ -1477,12 +1477,11 @@ namespace Maps.Plugins.ViewModels
                 try
                 {
                     CancelDiskEstimation();
-                    var dataSizeEstimationTask = layerManager.EstimateDataSizeAsync(tileLayer, cancellationTokenSource.Token).ConfigureAwait(false);
-                    await dataSizeEstimationTask;
+                    var dataSizeEstimate = await layerManager.EstimateDataSizeAsync(tileLayer, cancellationTokenSource.Token).ConfigureAwait(false);
 
                     DiskSpaceNeeded =
-                        new DiskSpaceInfo(dataSizeEstimationTask.GetAwaiter().GetResult().Total - dataSizeEstimationTask.GetAwaiter().GetResult().Acquired, availableSpace,
-                            dataSizeEstimationTask.GetAwaiter().GetResult().Total);
+                        new DiskSpaceInfo(dataSizeEstimate.Total - dataSizeEstimate.Acquired, availableSpace,
+                            dataSizeEstimate.Total);
                 }
                 catch (OperationCanceledException)
                 {
@@ -1715,13 +1714,13 @@ namespace Maps.Plugins.ViewModels
 
                     if (currentTileLayer != null)
                     {
-                        (currentTileLayer as INotifyPropertyChanged).PropertyChanged -= CurrentTileLayer_PropertyChanged;
+                        currentTileLayer.PropertyChanged -= CurrentTileLayer_PropertyChanged;
                         layerLockService[currentTileLayer.Guid].IsLockedChanged -= layerLockService_IsLockedChanged;
                         currentTileLayer = null;
                     }
                     if (currentTileLayerLimits != null)
                     {
-                        (currentTileLayerLimits as INotifyPropertyChanged).PropertyChanged -= CurrentTileLayerLimits_PropertyChanged;
+                        currentTileLayerLimits.PropertyChanged -= CurrentTileLayerLimits_PropertyChanged;
                         currentTileLayerLimits = null;
                     }
 
