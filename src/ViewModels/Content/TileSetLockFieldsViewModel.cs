@@ -118,8 +118,8 @@ namespace Maps.Plugins.ViewModels
                 if (this.totalHfw != value)
                 {
                     this.totalHfw = value;
-                    OnPropertyChanged("TotalHfw");
-                    OnPropertyValidated("TotalHfw");
+                    OnPropertyChanged(nameof(TotalHfw));
+                    OnPropertyValidated(nameof(TotalHfw));
                 }
             }
         }

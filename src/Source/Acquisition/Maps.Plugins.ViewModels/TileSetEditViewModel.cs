@@ -1900,8 +1900,8 @@ namespace Maps.Plugins.ViewModels
 
                 ellipse_Focus1.Position = interpolationData.Point1Position.Value;
                 ellipse_Focus1.Pen = FocusMarkerPen;
-                ellipse_Focus1.ScreenWidth = fontSize;
-                ellipse_Focus1.ScreenHeight = fontSize;
+                ellipse_Focus1.ScreenWidth = FocusMarkerSize;
+                ellipse_Focus1.ScreenHeight = FocusMarkerSize;
                 ellipse_Focus1.Visible = true;
                 ellipse_Focus1.StickWithParent = false;
 
@@ -1942,8 +1942,8 @@ namespace Maps.Plugins.ViewModels
 
                 ellipse_Focus2.Position = interpolationData.Point2Position.Value;
                 ellipse_Focus2.Pen = FocusMarkerPen;
-                ellipse_Focus2.ScreenWidth = fontSize;
-                ellipse_Focus2.ScreenHeight = fontSize;
+                ellipse_Focus2.ScreenWidth = FocusMarkerSize;
+                ellipse_Focus2.ScreenHeight = FocusMarkerSize;
                 ellipse_Focus2.Visible = true;
                 ellipse_Focus2.StickWithParent = false;
 
@@ -1984,8 +1984,8 @@ namespace Maps.Plugins.ViewModels
 
                 ellipse_Focus3.Position = interpolationData.Point3Position.Value;
                 ellipse_Focus3.Pen = FocusMarkerPen;
-                ellipse_Focus3.ScreenWidth = fontSize;
-                ellipse_Focus3.ScreenHeight = fontSize;
+                ellipse_Focus3.ScreenWidth = FocusMarkerSize;
+                ellipse_Focus3.ScreenHeight = FocusMarkerSize;
                 ellipse_Focus3.Visible = true;
                 ellipse_Focus3.StickWithParent = false;
 
